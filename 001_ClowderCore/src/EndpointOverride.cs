@@ -8,6 +8,9 @@
  */
 namespace Clowder.Core;
 
+/// <summary>One world's entry of clowder-hosts.json.</summary>
+public sealed record EndpointOverride(string Host, int ViewPort, int DataPort, int AuthPort, bool SkipUpdates = false);
+
 public sealed record EndpointOverrideFile(
     EndpointOverride World99,
     EndpointOverride World75,

@@ -4,6 +4,9 @@
  */
 namespace Clowder.Core;
 
+/// <summary>The game worlds the launcher plays on.</summary>
+public enum ClowderWorld { World99, World75, WorldBase }
+
 public sealed record WorldName(string Shared, Dictionary<ClowderWorld, string> Replacements);
 
 public sealed record AddonDefinition(string Id, string Name, string Description, bool Required, bool SupportsAshita, bool SupportsWindower);

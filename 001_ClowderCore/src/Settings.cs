@@ -5,6 +5,9 @@
  */
 namespace Clowder.Core;
 
+/// <summary>Which worlds an old single login was for.</summary>
+public enum WorldChoice { World99, World75, Both, WorldBase }
+
 public sealed class ClowderAccount
 {
     public string Username { get; set; } = "";
@@ -42,4 +45,22 @@ public sealed class ClowderSettings
     public bool ShowOpeningCutscene { get; set; } = true;
     public ControllerSettings Controller { get; set; } = new();
     public bool TestMode { get; set; }
+}
+
+/// <summary>The saved controller choice, written into the game's pad registry values.</summary>
+public sealed class ControllerSettings
+{
+    public string? PadMode { get; set; }
+    public string? PadSin { get; set; }
+    public string? PadGuid { get; set; }
+    public string? PadExSin { get; set; }
+
+    /// <summary>The values that are set, keyed by their registry names.</summary>
+    public Dictionary<string, string> ProfileValues()
+    {
+        var values = new Dictionary<string, string>();
+        foreach (var (key, value) in new[] { ("padmode000", PadMode), ("padsin000", PadSin), ("padguid000", PadGuid), ("padexsin000", PadExSin) })
+            if (!string.IsNullOrWhiteSpace(value)) values[key] = value;
+        return values;
+    }
 }

@@ -69,7 +69,7 @@ public sealed class ClientInstallEngine
         // Runs before the manifest fetch, so a full drive fails before any download starts.
         CheckFreeSpace();
 
-        p.Report(new(0, Steps, "Getting ready", "Reading the game file list", 0, 0, 0, indeterminate: true));
+        p.Report(new(0, Steps, "Getting ready", "Reading the game file list", 0, 0, 0, Indeterminate: true));
         var manifest = await ClientManifest.FetchAsync(_http, channel, ct);
 
         // This is step 1. It returns at once when the runtime is already registered or the process
@@ -123,7 +123,7 @@ public sealed class ClientInstallEngine
         // download is the part that takes an hour.
         square.CleanUp(removeInstaller: false);
         pack.CleanUp(channel);
-        p.Report(new(7, Steps, "Game installed", "Every game file is in place and checked.", 1, 1, 0, indeterminate: false));
+        p.Report(new(7, Steps, "Game installed", "Every game file is in place and checked.", 1, 1, 0, Indeterminate: false));
     }
 
     // Any time, including while the client is open.
@@ -144,7 +144,7 @@ public sealed class ClientInstallEngine
         // A single job carrying the channel's expected size and SHA-256.
         await _dl.DownloadAllAsync([new DownloadJob(channel.Resolve(channel.Ashita), zipPath, channel.Ashita.Bytes, channel.Ashita.Sha256)], dl, ct);
 
-        p.Report(new(Steps, Steps, "Setting up Ashita", "Unpacking Ashita", 0, 0, 0, indeterminate: true));
+        p.Report(new(Steps, Steps, "Setting up Ashita", "Unpacking Ashita", 0, 0, 0, Indeterminate: true));
         await Task.Run(() =>
         {
             // Example: entries "A/Ashita-cli.exe" and "A/config/x.ini" share one top segment and
@@ -232,7 +232,7 @@ public sealed class ClientInstallEngine
         // Checked before any progress report, so a machine that already has the runtime never sees
         // a step 1 message.
         if (VcRuntimeInstalled() || RunningUnderWine()) return;
-        p.Report(new(step, steps, "Installing Microsoft's Visual C++ runtime", "Downloading from Microsoft", 0, 0, 0, indeterminate: true));
+        p.Report(new(step, steps, "Installing Microsoft's Visual C++ runtime", "Downloading from Microsoft", 0, 0, 0, Indeterminate: true));
         // Always the same cache path; File.Create below overwrites any earlier copy.
         var exe = Path.Combine(_paths.CacheDir, "vc_redist.x86.exe");
         Directory.CreateDirectory(_paths.CacheDir);
@@ -256,7 +256,7 @@ public sealed class ClientInstallEngine
         // means nothing to them, and if the window lands anywhere but the front they never reply and
         // the bar sits at Step 1 of 8 with no way to tell why.
         p.Report(new(step, steps, "Installing Microsoft's Visual C++ runtime",
-            "Windows will ask for permission. Click Yes so the game can run.", 0, 0, 0, indeterminate: true));
+            "Windows will ask for permission. Click Yes so the game can run.", 0, 0, 0, Indeterminate: true));
 
         // UseShellExecute is required for the runas verb, which is what raises the Windows
         // elevation prompt.

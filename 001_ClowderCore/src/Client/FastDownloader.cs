@@ -351,3 +351,20 @@ public sealed class FastDownloader(HttpClient http, DownloadOptions? options = n
         return Convert.ToHexString(digest);
     }
 }
+
+/// <summary>One file to fetch: where from, where to, its length and, when known, its SHA-256.</summary>
+public sealed record DownloadJob(Uri Url, string Destination, long Length, string? Sha256);
+
+/// <summary>A snapshot of a batch: bytes so far and in all, smoothed speed, files, and the file last started.</summary>
+public sealed record DownloadProgress(long BytesDone, long BytesTotal, double BytesPerSecond, int FilesDone, int FilesTotal, string CurrentFile);
+
+public sealed class DownloadOptions
+{
+    /// <summary>Open requests across every file and chunk at once.</summary>
+    public int MaxConnections { get; set; } = 16;
+    public int MaxConcurrentFiles { get; set; } = 4;
+    /// <summary>Files of at least this many bytes are fetched in ranged chunks.</summary>
+    public long SegmentThreshold { get; set; } = 32L * 1024 * 1024;
+    public long ChunkSize { get; set; } = 8L * 1024 * 1024;
+    public int RetriesPerChunk { get; set; } = 3;
+}

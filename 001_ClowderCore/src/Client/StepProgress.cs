@@ -11,4 +11,4 @@ public sealed record StepProgress(
   long Total,
   double BytesPerSecond,
   bool Indeterminate,
-  bool IsBytes);
+  bool IsBytes = false);
