@@ -4,7 +4,7 @@ using static Clowder.Tests.Make;
 
 namespace Clowder.Tests;
 
-public class HdPackTests
+public class HdPackTests : IDisposable
 {
     private readonly FileServer _server = new();
     private readonly HttpClient _http;
@@ -33,6 +33,8 @@ public class HdPackTests
             ],
         };
     }
+
+    public void Dispose() => _server.Dispose();
 
     private Task<HdPackCatalog> Serve(HdPackCatalog catalog)
     {
