@@ -29,9 +29,11 @@ public sealed class SquareClientInstaller(ClientPaths paths, FastDownloader dl)
     {
         // A folder left by an interrupted unpack is started over.
         if (Directory.Exists(UnpackDir)) Directory.Delete(UnpackDir, recursive: true);
-        var archives = parts.Select(part => ZipFile.OpenRead(PartPath(part))).ToList();
+        var archives = new List<ZipArchive>();
         try
         {
+            // Opened one by one inside the try, so a part that fails to open still closes the earlier ones.
+            foreach (var part in parts) archives.Add(ZipFile.OpenRead(PartPath(part)));
             var total = archives.Sum(a => a.Entries.Sum(e => e.Length));
             long done = 0;
             foreach (var entry in archives.SelectMany(a => a.Entries))
