@@ -148,6 +148,15 @@ public class ClientInstallTests
         await engine.InstallAshitaAsync(channel, Quiet, default);
         Assert.Equal(1, release.Server.Count("launcher/ashita.zip"));
         Assert.False(Directory.Exists(Path.Combine(paths.AshitaDir, "config", "boot")));
+
+        // A newer version while the client runs: the loader it holds open is moved aside, not overwritten.
+        File.WriteAllText(Path.Combine(paths.AshitaDir, ".clowder-ashita-version"), "4.0");
+        var exe = Path.Combine(paths.AshitaDir, "Ashita-cli.exe");
+        File.WriteAllText(exe, "old loader");
+        using (new FileStream(exe, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete))
+            await engine.InstallAshitaAsync(channel, Quiet, default);
+        Assert.Equal("ashita", File.ReadAllText(exe));
+        Assert.Equal("old loader", File.ReadAllText(exe + ".old"));
     }
 
     [Fact]
@@ -178,6 +187,8 @@ public class ClientInstallTests
     {
         var root = TempDir();
         var own = new ClientPaths(root + "/");
+        Assert.Equal(@"C:\", new ClientPaths(@"C:\").Root);
+        Assert.Equal(Path.Combine("/", "Ashita"), new ClientPaths("/").AshitaDir);
         Assert.Equal(Path.Combine(root, "PlayOnline", "SquareEnix", "FINAL FANTASY XI"), own.FfxiDir);
         Assert.False(own.UsesExistingGame);
         Assert.False(ClientPaths.IsInstallerMade(root));

@@ -174,7 +174,15 @@ public sealed class ClientInstallEngine
                 // existing config/boot/x.ini is kept, while config/ashita/ashita.ini and
                 // plugins/a.dll are always overwritten.
                 Directory.CreateDirectory(Path.GetDirectoryName(local)!);
-                e.ExtractToFile(local, overwrite: true);
+                try { e.ExtractToFile(local, overwrite: true); }
+                catch (IOException) when (File.Exists(local))
+                {
+                    // A running client keeps Ashita's executable and plugins open, so they cannot be
+                    // overwritten, but Windows still lets them be renamed: the open file is moved
+                    // aside and the new one written in its place.
+                    File.Move(local, local + ".old", overwrite: true);
+                    e.ExtractToFile(local);
+                }
             }
         }, ct);
 
@@ -275,6 +283,8 @@ public sealed class ClientInstallEngine
             throw new InvalidOperationException("The Visual C++ install was cancelled. Ashita cannot run without it. Run the installer again and choose Yes.");
         }
 
+        // Disposed when this method leaves, whether the wait ends, is cancelled or throws.
+        using var installer = proc;
         // Cancelling ends the wait, not the installer. Any exit code outside the three listed is
         // still accepted when the registry now reports the runtime installed.
         await proc.WaitForExitAsync(ct);

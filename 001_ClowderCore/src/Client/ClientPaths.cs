@@ -28,8 +28,9 @@ public sealed class ClientPaths
   public ClientPaths(string root)
   {
     // Stripping trailing separators makes "C:\Games\" and "C:\Games" give the same Root and the
-    // same combined paths.
-    Root = root.TrimEnd('\\', '/');
+    // same combined paths. A drive or file-system root keeps its separator, since "C:" alone means
+    // the current folder on that drive.
+    Root = TrimSeparators(root);
     try
     {
       var pointer = Path.Combine(Root, GameRootFileName);
@@ -38,11 +39,19 @@ public sealed class ClientPaths
       // A pointer naming a directory that no longer exists is ignored, so the client goes back to
       // its own copy. A file that cannot be read also ends up null through the catches below.
       _gameRootOverride = claimed.Length > 0 && Directory.Exists(claimed)
-        ? claimed.TrimEnd('\\', '/')
+        ? TrimSeparators(claimed)
         : null;
     }
     catch (IOException) { _gameRootOverride = null; }
     catch (UnauthorizedAccessException) { _gameRootOverride = null; }
+  }
+
+  private static string TrimSeparators(string path)
+  {
+    var trimmed = path.TrimEnd('\\', '/');
+    return trimmed.Length < path.Length && (trimmed.Length == 0 || trimmed.EndsWith(':'))
+      ? path[..(trimmed.Length + 1)]
+      : trimmed;
   }
 
   /// <summary>PlayOnline/SquareEnix lives directly under the folder by default, or wherever
