@@ -79,8 +79,10 @@ public sealed class HdPackCatalog
     public List<HdPack> Packs { get; set; } = new();
 
     /// <summary>
-    /// Descriptions of addons, keyed case-insensitively by name.
+    /// Descriptions of addons, keyed case-insensitively by name. Read into this dictionary rather
+    /// than a new one, so the keying holds for a fetched catalogue too.
     /// </summary>
+    [System.Text.Json.Serialization.JsonObjectCreationHandling(System.Text.Json.Serialization.JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> AddonDescriptions { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
 

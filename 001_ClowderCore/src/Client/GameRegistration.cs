@@ -86,6 +86,9 @@ public static class GameRegistration
         var lines = new[]
         {
             "@echo off",
+            // The script is written as UTF-8, so cmd is switched to that code page before it reads
+            // a path that may hold accented or other non-ASCII letters.
+            "chcp 65001 >nul",
             // Both install folders: 1000 for PlayOnline, 0001 for the game.
             $@"reg add ""HKLM\{InstallFolderKey}"" /reg:32 /v 1000 /t REG_SZ /d ""{CmdPath(pol)}"" /f",
             $@"reg add ""HKLM\{InstallFolderKey}"" /reg:32 /v 0001 /t REG_SZ /d ""{CmdPath(ffxi)}"" /f",
