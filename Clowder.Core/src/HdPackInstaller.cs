@@ -54,8 +54,8 @@ public sealed class HdPackInstaller
         // A throwaway installer is built only to reuse LoadState, which has already dropped
         // entries whose folders are missing. The DLL check then also catches a wiped plugin
         // folder.
-        var s = new HdPackInstaller(ashitaFolder, new HttpClient()).LoadState();
-        return s.Installed.Count > 0 && File.Exists(Path.Combine(ashitaFolder, "polplugins", "pivot.dll"));
+        var state = new HdPackInstaller(ashitaFolder, new HttpClient()).LoadState();
+        return state.Installed.Count > 0 && File.Exists(Path.Combine(ashitaFolder, "polplugins", "pivot.dll"));
     }
 
     public HdPackState LoadState()
@@ -363,7 +363,7 @@ public sealed class HdPackInstaller
 
         // Keep overlay entries in the block that are not ours — a pack folder the player
         // dropped in by hand is not part of the catalog, and re-downloading is impossible.
-        var @required = new HashSet<string>(catalog.Packs.Where(p => p.Required).Select(p => p.Overlay), StringComparer.OrdinalIgnoreCase);
+        var required = new HashSet<string>(catalog.Packs.Where(p => p.Required).Select(p => p.Overlay), StringComparer.OrdinalIgnoreCase);
         // The old block lines are kept here until the new block is built.
         var others = lines.GetRange(start + 1, end - start - 1);
         // Lines naming any catalog or installed overlay are never copied over. Such an overlay is
@@ -377,7 +377,7 @@ public sealed class HdPackInstaller
         // the block is dropped.
         var block = others.Where(l => l.TrimStart().StartsWith(';')).ToList();
         // Required packs come first, ordered by priority.
-        foreach (var p in state.Installed.Where(p => @required.Contains(p.Overlay)).OrderBy(p => p.Priority))
+        foreach (var p in state.Installed.Where(p => required.Contains(p.Overlay)).OrderBy(p => p.Priority))
             block.Add($"{i++}={p.Overlay}");
         foreach (var l in others)
         {
@@ -393,7 +393,7 @@ public sealed class HdPackInstaller
         }
         // The remaining installed packs follow, by priority and then by id, so equal priorities
         // always come out in the same order.
-        foreach (var p in state.Installed.Where(p => !@required.Contains(p.Overlay)).OrderBy(p => p.Priority).ThenBy(p => p.Id, StringComparer.OrdinalIgnoreCase))
+        foreach (var p in state.Installed.Where(p => !required.Contains(p.Overlay)).OrderBy(p => p.Priority).ThenBy(p => p.Id, StringComparer.OrdinalIgnoreCase))
             block.Add($"{i++}={p.Overlay}");
 
         // A blank line separates the block from the next section.

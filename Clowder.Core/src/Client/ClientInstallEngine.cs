@@ -138,11 +138,11 @@ public sealed class ClientInstallEngine
 
         // Cached under an ashita folder, named by the last segment of the resolved URL's path.
         var zipPath = Path.Combine(_paths.CacheDir, "ashita", Path.GetFileName(channel.Resolve(channel.Ashita).LocalPath));
-        var dl = new Progress<DownloadProgress>(d => p.Report(new(Steps, Steps,
+        var progress = new Progress<DownloadProgress>(d => p.Report(new(Steps, Steps,
             "Setting up Ashita", $"Downloading Ashita {channel.AshitaVersion}",
             d.BytesDone, d.BytesTotal, d.BytesPerSecond, false, true)));
         // A single job carrying the channel's expected size and SHA-256.
-        await _dl.DownloadAllAsync([new DownloadJob(channel.Resolve(channel.Ashita), zipPath, channel.Ashita.Bytes, channel.Ashita.Sha256)], dl, ct);
+        await _dl.DownloadAllAsync([new DownloadJob(channel.Resolve(channel.Ashita), zipPath, channel.Ashita.Bytes, channel.Ashita.Sha256)], progress, ct);
 
         p.Report(new(Steps, Steps, "Setting up Ashita", "Unpacking Ashita", 0, 0, 0, Indeterminate: true));
         await Task.Run(() =>

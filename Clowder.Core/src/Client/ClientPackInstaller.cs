@@ -51,7 +51,7 @@ public sealed class ClientPackInstaller(ClientPaths paths, FastDownloader dl)
         using var zip = ZipFile.OpenRead(PackPath(c, pack));
         // Entries are looked up by file name, which must be the file's SHA-256. Duplicate names
         // make ToDictionary throw before anything is written.
-        var by = zip.Entries.ToDictionary(e => e.Name, StringComparer.OrdinalIgnoreCase);
+        var entries = zip.Entries.ToDictionary(e => e.Name, StringComparer.OrdinalIgnoreCase);
         var sw = Stopwatch.StartNew();
         foreach (var (dir, f) in work)
         {
@@ -60,7 +60,7 @@ public sealed class ClientPackInstaller(ClientPaths paths, FastDownloader dl)
             // Length is compared before hashing, so a wrong-sized file skips the costly hash. A
             // file that already matches is counted toward progress and left alone.
             if (File.Exists(dest) && new FileInfo(dest).Length == f.Bytes && Hash(dest) == f.Sha256) { done += f.Bytes; continue; }
-            if (!by.TryGetValue(f.Sha256, out var entry))
+            if (!entries.TryGetValue(f.Sha256, out var entry))
                 throw new InvalidDataException($"The game update pack is missing {f.P}. It will be downloaded again next time.");
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
             // Clears read-only so the overwrite succeeds.
@@ -101,8 +101,8 @@ public sealed class ClientPackInstaller(ClientPaths paths, FastDownloader dl)
             lock (gate) if (sw.ElapsedMilliseconds > 250) { p.Report(new StepProgress(step, steps, "Checking every game file", a.f.P, d, total, 0, false, true)); sw.Restart(); }
         });
         // The bag's order is not manifest order.
-        var bad2 = bad.ToList();
-        if (bad2.Count == 0)
+        var failed = bad.ToList();
+        if (failed.Count == 0)
         {
             // The file hashes above say every listed file has the right content. This is the other half:
             // that the FFXI folder holds exactly those files, by count and by the tree fingerprint the
@@ -111,11 +111,11 @@ public sealed class ClientPackInstaller(ClientPaths paths, FastDownloader dl)
             // Runs only when no file failed. The on-disk game-file count must equal the manifest's
             // count, and the fingerprint built from the manifest's own entries must equal
             // FfxiTreeSha256. Either mismatch adds a single fingerprint line.
-            var on = TreeHasher.List(paths.FfxiDir, ClientPolicy.IsFfxiGameFile);
-            if (on.Count != m.Ffxi.Count || !expected.Equals(m.FfxiTreeSha256, StringComparison.OrdinalIgnoreCase))
-                bad2.Add($"FFXI folder fingerprint ({on.Count} files, expected {m.Ffxi.Count})");
+            var onDisk = TreeHasher.List(paths.FfxiDir, ClientPolicy.IsFfxiGameFile);
+            if (onDisk.Count != m.Ffxi.Count || !expected.Equals(m.FfxiTreeSha256, StringComparison.OrdinalIgnoreCase))
+                failed.Add($"FFXI folder fingerprint ({onDisk.Count} files, expected {m.Ffxi.Count})");
         }
-        return bad2;
+        return failed;
     }, ct);
 
     internal static string Hash(string path)

@@ -41,7 +41,7 @@ public static partial class ClientPolicy
         var parts = rel.Split('\\', '/');
         var top = parts[0];
         // The extension of the whole path, for example .dat for data\x\y.dat.
-        var name = Path.GetExtension(rel);
+        var extension = Path.GetExtension(rel);
         // Checked before anything else, so nothing under USER, TEMP or SYS is ever the game's.
         if (FfxiMutableRoots.Contains(top)) return false;
 
@@ -63,19 +63,19 @@ public static partial class ClientPolicy
             return NumberedDat(parts);
         }
         // Any depth counts here; only the extension decides.
-        if (SoundN().IsMatch(top)) return SoundExt.Contains(name);
+        if (SoundN().IsMatch(top)) return SoundExt.Contains(extension);
 
         if (top.Equals("data", StringComparison.OrdinalIgnoreCase))
         {
             // A font file is named for its UTF-8 two-byte code and has no data extension
             var font = parts.Length == 3 && parts[1].Equals("utf", StringComparison.OrdinalIgnoreCase) && parts[2].Length == 8 && parts[2].All(Uri.IsHexDigit);
-            return DataExt.Contains(name) || font;
+            return DataExt.Contains(extension) || font;
         }
-        if (top.Equals("mov", StringComparison.OrdinalIgnoreCase)) return name.Equals(".bgw", StringComparison.OrdinalIgnoreCase) || name.Equals(".pmv", StringComparison.OrdinalIgnoreCase);
+        if (top.Equals("mov", StringComparison.OrdinalIgnoreCase)) return extension.Equals(".bgw", StringComparison.OrdinalIgnoreCase) || extension.Equals(".pmv", StringComparison.OrdinalIgnoreCase);
 
         // Only Tools, ToolsEU and ToolsUS, at any depth, decided by extension. An unknown top
         // folder ends here as false.
-        return (top.Equals("Tools", StringComparison.OrdinalIgnoreCase) || top.Equals("ToolsEU", StringComparison.OrdinalIgnoreCase) || top.Equals("ToolsUS", StringComparison.OrdinalIgnoreCase)) && ToolExt.Contains(name);
+        return (top.Equals("Tools", StringComparison.OrdinalIgnoreCase) || top.Equals("ToolsEU", StringComparison.OrdinalIgnoreCase) || top.Equals("ToolsUS", StringComparison.OrdinalIgnoreCase)) && ToolExt.Contains(extension);
     }
 
     static bool NumberedDat(string[] parts)

@@ -54,12 +54,12 @@ public static class GameRegistration
     public static State Check(ClientPaths paths)
     {
         var registered = RegisteredFfxiFolder();
-        var server = ComServerFolder(FfxiEntryClsid) is { } d && SameFolder(d, paths.FfxiDir) &&
+        var serversHere = ComServerFolder(FfxiEntryClsid) is { } d && SameFolder(d, paths.FfxiDir) &&
                      ComServerFolder(PolCoreClsid) is not null;
 
         if (registered is null || !Directory.Exists(registered)) return State.NotRegistered;
         return SameFolder(registered, paths.FfxiDir)
-            ? (server ? State.RegisteredHere : State.NotRegistered)
+            ? (serversHere ? State.RegisteredHere : State.NotRegistered)
             : State.RegisteredElsewhere;
     }
 
