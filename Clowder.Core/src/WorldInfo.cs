@@ -33,9 +33,9 @@ public static class WorldInfo
     };
     public static (byte r, byte g, byte b) Rgb(ClowderWorld w) => w switch
     {
-        ClowderWorld.World75 => ((byte)242, (byte)177, (byte)58),
-        ClowderWorld.WorldBase => ((byte)124, (byte)200, (byte)255),
-        _ => ((byte)111, (byte)227, (byte)90)
+        ClowderWorld.World75 => (242, 177, 58),
+        ClowderWorld.WorldBase => (124, 200, 255),
+        _ => (111, 227, 90)
     };
     /// <summary>
     /// Only WorldBase counts as retail, so only it gets the base loader.
