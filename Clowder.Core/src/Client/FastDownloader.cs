@@ -175,7 +175,7 @@ public sealed class FastDownloader(HttpClient http, DownloadOptions? options = n
         {
             while (todo.TryDequeue(out var i))
             {
-                var from = (long)i * _opt.ChunkSize;
+                var from = i * _opt.ChunkSize;
                 var len = ChunkLength(i, job.Length);
                 await WithRetryAsync(async () =>
                                      {
@@ -314,7 +314,7 @@ public sealed class FastDownloader(HttpClient http, DownloadOptions? options = n
     /// Every chunk is ChunkSize long except the last: chunk 2 of a 10-byte file with ChunkSize 4 is
     /// min(4, 10 - 8) = 2 bytes.
     /// </summary>
-    private long ChunkLength(int i, long total) => Math.Min(_opt.ChunkSize, total - (long)i * _opt.ChunkSize);
+    private long ChunkLength(int i, long total) => Math.Min(_opt.ChunkSize, total - i * _opt.ChunkSize);
 
     /// <summary>
     /// Recorded chunks count only when a part file of the exact length exists. Numbers outside 0 to
