@@ -44,13 +44,13 @@ namespace Clowder.Installer
             {
                 ProgramUpdates.UseTestManifest(e.Args[programsIndex + 1]);
             }
-            var testIndex = Array.FindIndex(e.Args, value => value.Equals("--selftest", StringComparison.OrdinalIgnoreCase));
+            var selfTestIndex = Array.FindIndex(e.Args, value => value.Equals("--selftest", StringComparison.OrdinalIgnoreCase));
             // Self-test needs two values after the switch: "75" picks World75 and any other value
             // picks World99, then the report path follows.
-            if (testIndex >= 0 && testIndex + 2 < e.Args.Length)
+            if (selfTestIndex >= 0 && selfTestIndex + 2 < e.Args.Length)
             {
-                SelfTestWorld = e.Args[testIndex + 1] == "75" ? ClowderWorld.World75 : ClowderWorld.World99;
-                SelfTestReport = e.Args[testIndex + 2];
+                SelfTestWorld = e.Args[selfTestIndex + 1] == "75" ? ClowderWorld.World75 : ClowderWorld.World99;
+                SelfTestReport = e.Args[selfTestIndex + 2];
                 // Forcing add-account mode makes self-test take the main-window path below.
                 AddAccountMode = true;
             }

@@ -48,10 +48,10 @@ public sealed class ClientChannel
   {
     // The same as the launcher channel: skip any in-between cache
     // and take bytes only this response carries.
-    var bust = string.IsNullOrEmpty(url.Query) ? "?" : "&";
+    var separator = string.IsNullOrEmpty(url.Query) ? "?" : "&";
     // The separator is picked so the extra parameter stays valid: "...json" becomes
     // "...json?t=<ticks>", while "...json?x=1" becomes "...json?x=1&t=<ticks>".
-    var where = new Uri(url.ToString() + bust + "t=" + DateTime.UtcNow.Ticks);
+    var where = new Uri(url.ToString() + separator + "t=" + DateTime.UtcNow.Ticks);
     var bytes = await http.GetByteArrayAsync(where, ct);
     var channel = JsonSerializer.Deserialize<ClientChannel>(bytes, ClientManifest.Json)
       ?? throw new InvalidDataException("The game download information was empty.");
